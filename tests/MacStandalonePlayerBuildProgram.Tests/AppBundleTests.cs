@@ -58,5 +58,49 @@ namespace MacStandalonePlayerBuildProgram.Tests
             var withoutSchemes = Build.Run("app", (player, mac) => mac.Remove("SupportedURLSchemes")).Plist("Contents/Info.plist");
             Assert.False(withoutSchemes.ContainsKey("CFBundleURLTypes"));
         }
+
+        [Fact]
+        public void BuildsHeadlessServerWithoutBundle()
+        {
+            var build = Build.Run("server");
+
+            Assert.Equal(0, build.ExitCode);
+            foreach (var file in new[]
+                     {
+                         "My Game", "UnityPlayer.dylib", "libMonoPosixHelper.dylib", "libmonobdwgc-2.0.dylib", "libmono-native.dylib",
+                         "Data/Resources/unity default resources", "Data/Managed/Assembly-CSharp.dll", "Data/app.info", "MonoBleedingEdge/etc/mono/config"
+                     })
+                Assert.True(build.Exists(file), file);
+            foreach (var file in new[] { "Contents", "Info.plist", "DefaultPreferences.plist", "Data/Resources/MainMenu.nib", "_CodeSignature" })
+                Assert.False(build.Exists(file), file);
+        }
+
+        [Fact]
+        public void CopiesCoreClrRuntimeInsteadOfMono()
+        {
+            var build = Build.Run("coreclr");
+
+            Assert.Equal(0, build.ExitCode);
+            Assert.True(build.Exists("Contents/Resources/Data/CoreCLR/libcoreclr.dylib"));
+            Assert.True(build.Exists("Contents/Resources/Data/CoreCLR/System.Private.CoreLib.dll"));
+            Assert.False(build.Exists("Contents/Frameworks/libmonobdwgc-2.0.dylib"));
+            Assert.False(build.Exists("Contents/MonoBleedingEdge"));
+        }
+
+        [Fact]
+        public void AppendKeepsInfoPlistAndBuildsFolderInstallSkipsVariationAndSigning()
+        {
+            var append = Build.Run("app", (player, mac) => mac["ShouldAppendBuild"] = true);
+            Assert.Contains("CFBundleExecutable", File.ReadAllText(append.PathOf("Contents/Info.plist")));
+            File.WriteAllText(append.PathOf("Contents/Info.plist"), "kept");
+            Assert.Equal(0, Build.Rerun(append.RequestPath, append.Destination).ExitCode);
+            Assert.Equal("kept", File.ReadAllText(append.PathOf("Contents/Info.plist")));
+
+            var install = Build.Run("app", (player, mac) => player["InstallIntoBuildsFolder"] = true);
+            Assert.Equal(0, install.ExitCode);
+            Assert.True(install.Exists("Contents/Info.plist"));
+            foreach (var file in new[] { "Contents/MacOS", "Contents/Frameworks", "Contents/Resources/unity default resources", "Contents/_CodeSignature" })
+                Assert.False(install.Exists(file), file);
+        }
     }
 }
