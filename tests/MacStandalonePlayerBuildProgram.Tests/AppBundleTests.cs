@@ -27,7 +27,7 @@ namespace MacStandalonePlayerBuildProgram.Tests
 
             var sealedFiles = (NSDictionary)build.Plist("Contents/_CodeSignature/CodeResources")["files"];
             var bundleFiles = Directory.GetFiles(build.Destination, "*", SearchOption.AllDirectories)
-                .Select(f => Path.GetRelativePath(build.Destination, f)).Where(f => !f.EndsWith("CodeResources"));
+                .Select(f => Path.GetRelativePath(build.Destination, f)).Where(f => f != "Contents/_CodeSignature/CodeResources");
             Assert.Equal(bundleFiles.OrderBy(f => f), sealedFiles.Keys.OrderBy(f => f));
 
             var cacheFolder = $"{Path.GetDirectoryName(build.Destination)}/My Game_Artifacts/HashCache";
