@@ -25,7 +25,6 @@ namespace NiceIO
 
         public override int GetHashCode()
         {
-            // FNV-1a, so that the value stays the same from one process to the next.
             var hash = 2166136261u;
             foreach (var c in m_Path)
                 hash = (hash ^ c) * 16777619u;
@@ -69,7 +68,6 @@ namespace NiceIO
         public NPath[] Files(string[] extensionsWithoutDot, bool recurse = false) =>
             Files(recurse).Where(f => f.HasExtension(extensionsWithoutDot)).ToArray();
 
-        /// A file is copied to the path dest; a folder is copied into the folder dest, as dest/<its name>.
         public NPath Copy(NPath dest, Func<NPath, bool> fileFilter = null)
         {
             if (!DirectoryExists())

@@ -184,7 +184,6 @@ namespace PlayerBuildProgramLibrary
             return result;
         }
 
-        // The engine's IL2CPP converter and C++ compiler are not rebuilt: their ready output lies in the staging area.
         NPath[] SetupIl2CppConversion() => FilesHelper.SetupCopyOfGeneratedFilesInDirectory(Il2CppOutput, $"{PlayerBuildConfig.StagingArea}/Il2CppOutput");
 
         protected IEnumerable<NPath> SetupAppInfo() =>

@@ -79,7 +79,6 @@ namespace UnityEditor.iOS.Xcode
             return guid;
         }
 
-        /// A phase of the same name, destination and folder already on the target is reused.
         public string AddCopyFilesBuildPhase(string target, string name, string dstPath, string subfolderSpec) =>
             List(target, "buildPhases").FirstOrDefault(p => Value(Object(p), "name") == name && Value(Object(p), "dstPath") == dstPath && Value(Object(p), "dstSubfolderSpec") == subfolderSpec)
             ?? AddBuildPhase(target, "PBXCopyFilesBuildPhase", new() { { "name", name }, { "dstPath", dstPath }, { "dstSubfolderSpec", subfolderSpec } });
@@ -103,7 +102,6 @@ namespace UnityEditor.iOS.Xcode
         internal IEnumerable<NSDictionary> BuildFiles(string target, string fileGuid) =>
             List(target, "buildPhases").SelectMany(p => List(p, "files")).Select(Object).Where(f => Value(f, "fileRef") == fileGuid);
 
-        /// The project reference that AddExternalProjectDependency added for projectPath, or the last one.
         internal NSDictionary ExternalProject(string projectPath) =>
             ((NSArray)Object(ProjectGuid)["projectReferences"]).Cast<NSDictionary>()
             .Last(r => projectPath == null || Value(Object(Value(r, "ProjectRef")), "path") == projectPath);
