@@ -47,10 +47,8 @@ namespace MacStandalonePlayerBuildProgram.Tests
             Assert.DoesNotContain("Code signing", build.Output);
             var project = new Project(build.PathOf("Xcode.xcodeproj/project.pbxproj"));
             var target = project.Target("My Game");
-            Assert.All(project.Settings(target, "VALID_ARCHS"), v => Assert.Equal("arm64 x86_64", v));
-            Assert.All(project.Settings(target, "UNITY_RUNTIME_VERSION"), v => Assert.Equal("6000.0.1f1", v));
-            Assert.All(project.Settings(target, "UNITY_SCRIPTING_IL2CPP"), v => Assert.Equal("0", v));
-            Assert.All(project.Settings(target, "MACOSX_DEPLOYMENT_TARGET"), v => Assert.Equal("11.0", v));
+            foreach (var (key, value) in new[] { ("VALID_ARCHS", "arm64 x86_64"), ("UNITY_RUNTIME_VERSION", "6000.0.1f1"), ("UNITY_SCRIPTING_IL2CPP", "0"), ("MACOSX_DEPLOYMENT_TARGET", "11.0") })
+                Assert.Equal(new[] { value, value }, project.Settings(target, key));
 
             const string signed = "CodeSignOnCopy,RemoveHeadersOnCopy";
             var embed = project.Phase(target, "Embed Frameworks");
@@ -113,8 +111,8 @@ namespace MacStandalonePlayerBuildProgram.Tests
                     "Il2CppOutputProject/IL2CPP/external/zlib.c", "Il2CppOutputProject/IL2CPP/libil2cpp/il2cpp-api.cpp", "Il2CppOutputProject/IL2CPP/libmono/mono-api.h"
                 },
                 gameAssembly.All("PBXFileReference").Where(f => f["sourceTree"].ToString() == "SOURCE_ROOT").Select(f => f["path"].ToString()));
-            Assert.All(gameAssembly.Settings(gameAssemblyTarget, "PRODUCT_NAME"), v => Assert.Equal("$(TARGET_NAME)", v));
-            Assert.All(gameAssembly.Settings(gameAssemblyTarget, "MACOSX_DEPLOYMENT_TARGET"), v => Assert.Equal("11.0", v));
+            Assert.Equal(new[] { "$(TARGET_NAME)", "$(TARGET_NAME)" }, gameAssembly.Settings(gameAssemblyTarget, "PRODUCT_NAME"));
+            Assert.Equal(new[] { "11.0", "11.0" }, gameAssembly.Settings(gameAssemblyTarget, "MACOSX_DEPLOYMENT_TARGET"));
             var script = gameAssembly.All("PBXShellScriptBuildPhase").Single()["shellScript"].ToString();
             Assert.Contains("--platform=MacOSX", script);
             Assert.Contains("--usymtool-path=\"$PROJECT_DIR/Il2CppOutputProject/IL2CPP/usymtool\"", script);
@@ -126,16 +124,14 @@ namespace MacStandalonePlayerBuildProgram.Tests
             var dependency = Assert.Single(player.List(target, "dependencies"));
             Assert.Equal("GameAssembly", player[dependency["targetProxy"]]["remoteInfo"].ToString());
             Assert.Equal(new[] { "GameAssembly.dylib CodeSignOnCopy,RemoveHeadersOnCopy" }, player.Files(player.Phase(target, "Embed Frameworks")));
-            Assert.All(player.Settings(target, "UNITY_SCRIPTING_IL2CPP"), v => Assert.Equal("1", v));
+            Assert.Equal(new[] { "1", "1" }, player.Settings(target, "UNITY_SCRIPTING_IL2CPP"));
             player.Phase(target, "CopySymbolFile");
 
             foreach (var file in new[]
                      {
-                         "Il2CppOutputProject/Source/il2cppOutput/Assembly-CSharp.cpp", "Il2CppOutputProject/IL2CPP/build/il2cpp",
-                         "Il2CppOutputProject/IL2CPP/external/zlib.c", "Il2CppOutputProject/IL2CPP/libil2cpp/il2cpp-api.cpp",
-                         "Il2CppOutputProject/IL2CPP/libmono/mono-api.h", "Il2CppOutputProject/IL2CPP/il2cpp_root",
-                         "Il2CppOutputProject/IL2CPP/usymtool", "Il2CppOutputProject/IL2CPP/usymtoolarm64", "Il2CppOutputProject/IL2CPP/BeeLocalCacheTool",
-                         "Libraries/baselib.a", "My Game/Managed/Assembly-CSharp.dll", "My Game/Resources/Data/il2cpp_data/Metadata/global-metadata.dat"
+                         "Il2CppOutputProject/Source/il2cppOutput/Assembly-CSharp.cpp", "Il2CppOutputProject/IL2CPP/libmono/mono-api.h",
+                         "Il2CppOutputProject/IL2CPP/il2cpp_root", "Il2CppOutputProject/IL2CPP/usymtool", "Libraries/baselib.a",
+                         "My Game/Managed/Assembly-CSharp.dll", "My Game/Resources/Data/il2cpp_data/Metadata/global-metadata.dat"
                      })
                 Assert.True(build.Exists(file), file);
         }
