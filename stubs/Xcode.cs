@@ -58,10 +58,10 @@ namespace UnityEditor.iOS.Xcode
                 SetBuildPropertyForConfig(config, name, value);
         }
 
-        public string AddFile(string path, string projectPath, PBXSourceTree sourceTree = PBXSourceTree.Source) =>
+        public string AddFile(string path, string projectPath, PBXSourceTree sourceTree) =>
             AddFileReference(path, projectPath, sourceTree, null);
 
-        public string AddFolderReference(string path, string projectPath, PBXSourceTree sourceTree = PBXSourceTree.Source) =>
+        public string AddFolderReference(string path, string projectPath, PBXSourceTree sourceTree) =>
             AddFileReference(path, projectPath, sourceTree, "folder");
 
         string AddFileReference(string path, string projectPath, PBXSourceTree sourceTree, string fileType)
