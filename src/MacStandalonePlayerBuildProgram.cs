@@ -488,7 +488,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
             output.Add(CopyTool.Instance().Setup($"{IDEProjectRootDirectory}/Libraries/baselib.a", $"{PlatformBuildTargetDir}/baselib.a"));
 
             // GameAssembly Xcode project
-            gameAssemblyXcodeProject = new GameAssemblyXcodeProject($"{PlayerSourceDir}/GameAssembly.xcodeproj", $"{DestinationPath}/GameAssembly.xcodeproj");
+            gameAssemblyXcodeProject = new GameAssemblyXcodeProject($"{PlayerSourceDir}/GameAssembly.xcodeproj", $"{IDEProjectRootDirectory}/GameAssembly.xcodeproj");
             foreach (var sourceFile in il2CppFilesInProject)
             {
                 // Xcode file references here are relative to the project source tree, so absolute

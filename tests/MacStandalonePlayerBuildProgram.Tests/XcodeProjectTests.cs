@@ -135,5 +135,15 @@ namespace MacStandalonePlayerBuildProgram.Tests
                      })
                 Assert.True(build.Exists(file), file);
         }
+
+        [Fact]
+        public void GameAssemblyProjectSitsBesideAnXcodeprojDestination()
+        {
+            var build = Build.Run("xcode-il2cpp", (player, mac) => player["DestinationPath"] = $"{(string)player["DestinationPath"]}/Game.xcodeproj");
+
+            Assert.Equal(0, build.ExitCode);
+            Assert.True(File.Exists($"{Path.GetDirectoryName(build.Destination)}/GameAssembly.xcodeproj/project.pbxproj"));
+            Assert.False(build.Exists("GameAssembly.xcodeproj"));
+        }
     }
 }
