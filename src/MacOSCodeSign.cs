@@ -29,7 +29,7 @@ public static class MacOSCodeSignBundleCopy
         foreach (var file in dst.Files(true))
             file.SetLastWriteTimeUtc(DateTime.UtcNow);
 
-        var signFlags = (SignFlags)0;
+        var signFlags = SignFlags.None;
 
         // With no CodeResources in the source, a simple OEM seal is forced, and that seal creates
         // the file Setup declares as an extra output.

@@ -135,7 +135,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         {
             // The server has no bundle, so only the executable is copied and signed, under the
             // product name.
-            setup.Add(MacOSCodeSignDylibCopy.Setup($"{variationFolder}/UnityPlayer", $"{DestinationPath}/{PlayerBuildConfig.ProductName}", 0));
+            setup.Add(MacOSCodeSignDylibCopy.Setup($"{variationFolder}/UnityPlayer", $"{DestinationPath}/{PlayerBuildConfig.ProductName}", SignFlags.None));
         }
         else
         {
@@ -190,7 +190,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         // Bundle paths that are not directories are signed as single files like dylibs; && binds
         // tighter than ||.
         if (pluginPath.HasExtension("dylib") || IsMacOSBundlePlugin(pluginPath) && !pluginPath.DirectoryExists())
-            return new[] {MacOSCodeSignDylibCopy.Setup(pluginPath, pluginDest, 0)};
+            return new[] {MacOSCodeSignDylibCopy.Setup(pluginPath, pluginDest, SignFlags.None)};
         if (IsMacOSBundlePlugin(pluginPath))
             return MacOSCodeSignBundleCopy.Setup(pluginPath, pluginDest);
 
@@ -306,7 +306,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         else
         {
             result.Add(MacOSCodeSignDylibCopy.Setup($"{variationFolder}{(IsServer ? "": "/Frameworks")}/UnityPlayer.dylib",
-                $"{PlayerLibDir}/UnityPlayer.dylib", 0));
+                $"{PlayerLibDir}/UnityPlayer.dylib", SignFlags.None));
         }
 
         if (PlayerBuildConfig.ScriptingBackend == ScriptingBackend.CoreCLR)
