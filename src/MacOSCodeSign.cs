@@ -38,8 +38,7 @@ public static class MacOSCodeSignBundleCopy
             signFlags |= SignFlags.ForceSimpleOemSeal;
         }
 
-        BundleSignTarget unused;
-        var result = new BundleSigner(dst.ToString()).Sign(signFlags, out unused);
+        var result = new BundleSigner(dst.ToString()).Sign(signFlags, out _);
         // SealExists is treated as success as well as Ok.
         if (result != SigningError.Ok && result != SigningError.SealExists)
             throw new Exception(result.Message);
@@ -143,10 +142,9 @@ public static class MacOSCodeSignBundleInPlace
             Console.WriteLine($"warning: An Exception was throw loading the code signing hash cache: {ex}");
         }
 
-        BundleSignTarget ignored;
         // Lazy signing relies on the hash cache loaded above to cut down on rehashing.
         const SignFlags flags = SignFlags.ForceSimpleOemSeal | SignFlags.ForceLazySigning | SignFlags.ForceInplaceSigning;
-        var result = new BundleSigner(data.bundle).Sign(flags, out ignored);
+        var result = new BundleSigner(data.bundle).Sign(flags, out _);
         // The cache is written even when signing fails, before the error is thrown.
         HashUtils.WriteCache(hashCache);
 

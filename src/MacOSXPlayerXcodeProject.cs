@@ -146,7 +146,7 @@ public class MacOSPlayerXcodeProject : PlayerXcodeProjectBase
                     // We need to specify the relative path to the GameAssembly project explicitely
                     // as Xcode would otherwise fallback to using the library from the local framework
                     // folder if it already exists in there from a previous il2cpp build
-                    this.AddExternalProjectDependency($"GameAssembly.xcodeproj", $"GameAssembly.xcodeproj", PBXSourceTree.Group);
+                    this.AddExternalProjectDependency("GameAssembly.xcodeproj", "GameAssembly.xcodeproj", PBXSourceTree.Group);
                     AddTargetDependency(m_MainTarget, il2cppPBXProject.GameAssemblyTarget, "GameAssembly");
                     this.AddExternalLibraryToEmbedFrameworks(m_MainTarget, "GameAssembly.dylib", il2cppPBXProject.GetTargetProductFileRef(il2cppPBXProject.GameAssemblyTarget), "GameAssembly.xcodeproj", "GameAssembly");
                 }

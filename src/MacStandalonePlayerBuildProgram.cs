@@ -463,13 +463,13 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
             foreach (var folder in new[] { "external", "libil2cpp", "libmono" })
                 il2CppFilesInProject.AddRange($"{EditorConfig.Il2CppDir}/{folder}".ToNPath().Files(foldersWithSourceCode, true).Select(p => $"Il2CppOutputProject/IL2CPP/{p.RelativeTo(EditorConfig.Il2CppDir)}").ToNPaths());
 
-            output.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IDEUnityProjectPath}/Managed", $"{LinkerOutput}"));
+            output.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IDEUnityProjectPath}/Managed", LinkerOutput));
 
             // Copy Supporting Files
             // We don't want to share includes because we have 2 different build systems
             // building stuff for the same project.
             var il2CppOutputProjectDirectory = $"{IDEProjectRootDirectory}/Il2CppOutputProject";
-            output.AddRange(SetupCopyIl2CppContentsForIDEProject((NPath)il2CppOutputProjectDirectory, "build", "external", "libil2cpp", "libmono"));
+            output.AddRange(SetupCopyIl2CppContentsForIDEProject(il2CppOutputProjectDirectory, "build", "external", "libil2cpp", "libmono"));
 
             var il2CppRoot = (NPath)$"{il2CppOutputProjectDirectory}/IL2CPP/il2cpp_root";
             output.Add(CopyTool.Instance().Setup(il2CppRoot, $"{EditorConfig.Il2CppDir}/{il2CppRoot.FileName}"));
