@@ -114,10 +114,10 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 		// ToArray forces every setup above to run now, before SetupSignedBundle reads
 		// Backend.AllOutputFiles; left lazy, the bundle signing step would see none of those
 		// outputs.
-		var set1 = baseBuild.Concat(appInfo).Concat(prefs).Concat(mainMenu).Concat(icon).Concat(plist).Concat(variation).Concat(project).ToArray();
+		var setupOutputs = baseBuild.Concat(appInfo).Concat(prefs).Concat(mainMenu).Concat(icon).Concat(plist).Concat(variation).Concat(project).ToArray();
 		// The signing step is appended last so it can take every file already registered under
 		// DestinationPath as an input.
-		return set1.Concat(SetupSignedBundle());
+		return setupOutputs.Concat(SetupSignedBundle());
 	}
 
     IEnumerable<NPath> SetupSignedBundle()
@@ -417,12 +417,12 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         var toolChain = builtNativePrograms.First().Key;
 
         // One architecture needs no merge and its binary is used directly.
-        var architectureStrippedExecutable = builtNativePrograms.Count > 1
+        var unstrippedExecutable = builtNativePrograms.Count > 1
             ? SetupIl2CppMergeArchitectures(builtNativePrograms.Values.ToList(), Il2CppOutput, toolChain)
             : builtNativePrograms.Values.First().Path;
 
         var destinationExecutable = $"{deployDirectory}/{GameAssemblyName}";
-        return SetupIl2CppSymbolStrippingAndSigning(architectureStrippedExecutable, destinationExecutable);
+        return SetupIl2CppSymbolStrippingAndSigning(unstrippedExecutable, destinationExecutable);
     }
 
     IEnumerable<NPath> SetupXcodeProject()
