@@ -10,8 +10,6 @@ using Unity.IL2CPP.Bee.BuildLogic.MacOSX;
 using Bee.Core;
 using Bee.NativeProgramSupport;
 using Bee.Tools;
-using BeeBuildProgramCommon.Data.Mac;
-using MacOSCodeSigning;
 using NiceIO;
 using PlayerBuildProgramLibrary;
 using PlayerBuildProgramLibrary.Data;

@@ -8,8 +8,6 @@ using System.Text.Json;
 using Claunia.PropertyList;
 using NiceIO;
 
-namespace MacOSCodeSigning { }
-
 namespace UnityEditor.OSXStandalone.CodeSigning
 {
     [Flags]

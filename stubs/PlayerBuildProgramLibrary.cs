@@ -25,8 +25,6 @@ namespace BeeBuildProgramCommon.Data
     }
 }
 
-namespace BeeBuildProgramCommon.Data.Mac { }
-
 namespace PlayerBuildProgramLibrary.Data
 {
     public enum ScriptingBackend
